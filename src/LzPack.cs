@@ -229,7 +229,7 @@ namespace CyneRex.WebSetup
         {
             // The trailing separator keeps the prefix test in Target from accepting a sibling
             // folder that shares the same leading name.
-            string root = Path.GetFullPath(installDir).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(installDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             List<string> added = new List<string>();
             // Marks the component as incomplete until every file is in place.
             string marker = PackBuilder.IncompleteMarker(root, component.Id);
@@ -295,7 +295,7 @@ namespace CyneRex.WebSetup
             File.Delete(marker);
         }
 
-        private static string Target(string root, LzRow r)
+        internal static string Target(string root, LzRow r)
         {
             string rel = Zip.RelativePath(r.Cd);
             string full = Path.GetFullPath(Path.Combine(root, rel));
@@ -306,7 +306,7 @@ namespace CyneRex.WebSetup
             return full;
         }
 
-        private static void Replace(string tmp, string target)
+        internal static void Replace(string tmp, string target)
         {
             if (File.Exists(target))
                 File.Delete(target);

@@ -429,4 +429,24 @@ namespace CyneRex.WebSetup
             catch (Exception e) { Log.Write("delete {0}: {1}", path, e.Message); }
         }
     }
+
+    internal sealed class DiskSpaceException : Exception
+    {
+        public readonly string Drive;
+        public readonly long Needed, Free;
+
+        public DiskSpaceException(string drive, long needed, long free)
+            : base("not enough space on " + drive + ": " + needed + " bytes needed, " + free + " free")
+        {
+            Drive = drive;
+            Needed = needed;
+            Free = free;
+        }
+    }
+
+    // The visitor declined the elevation prompt of the installer.
+    internal sealed class ElevationCancelledException : Exception
+    {
+        public ElevationCancelledException() : base("the installer was not allowed to run elevated") { }
+    }
 }

@@ -162,8 +162,8 @@ namespace CyneRex.WebSetup
                 Progress(1, 0);
             }
             // The manifest is loaded on the worker thread so the window stays responsive; Begin
-            // then runs back on the UI thread.
-            if (session.Manifest == null) Run(LoadManifest, null);
+            // then runs back on the UI thread. Render loads it itself.
+            if (session.Manifest == null && session.Options.RenderUi == null) Run(LoadManifest, null);
         }
 
         private void LoadManifest()
