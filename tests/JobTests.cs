@@ -110,9 +110,10 @@ namespace CyneRex.WebSetup.Tests
                 }
                 else if (failure == "checksum")
                 {
-                    byte[] data = File.ReadAllBytes(Path.Combine(release.Folder, "browser.zip"));
-                    data[40] ^= 1;
-                    File.WriteAllBytes(Path.Combine(release.Folder, "browser.zip"), data);
+                    // An installer that is not the one the manifest names never starts.
+                    byte[] data = File.ReadAllBytes(Path.Combine(release.Folder, "LiteSetup.exe"));
+                    data[400] ^= 1;
+                    File.WriteAllBytes(Path.Combine(release.Folder, "LiteSetup.exe"), data);
                     expected = S.ChecksumError;
                 }
                 else
