@@ -108,6 +108,17 @@ namespace CyneRex.WebSetup.Tests
             Assert.False(File.Exists(job.Path + ".part"));
         }
 
+        // A finished file of the right size and hash is not fetched again.
+        [Fact]
+        public void FinishedFileIsReusedWithoutAsking()
+        {
+            DownloadJob job = Job(prefix + "a");
+            File.WriteAllBytes(job.Path, body);
+            Run(job);
+            Assert.Empty(ranges);
+            Assert.Equal(body.Length, job.Done);
+        }
+
         // A plain 200 to a range request carries the whole file, which then replaces the part.
         [Fact]
         public void WholeBodyToARangeRequestStartsOver()

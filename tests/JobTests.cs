@@ -185,14 +185,25 @@ namespace CyneRex.WebSetup.Tests
             }
         }
 
+        [Fact]
+        public void UnknownOptionEndsWithExitCodeTwo()
+        {
+            Assert.Equal(2, Main("--manifest", "latest.json", "--bogus"));
+        }
+
+        private static int Main(params string[] args)
+        {
+            MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            return (int)main.Invoke(null, new object[] { args });
+        }
+
         // A second copy hands over to the first one and ends at once, without a window.
         [Fact]
         public void SecondCopyEndsAtOnce()
         {
             using (new Mutex(true, "CyneRex.WebSetup.Lite.en"))
             {
-                MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-                Assert.Equal(0, main.Invoke(null, new object[] { new[] { "--cache", Temp.Folder() } }));
+                Assert.Equal(0, Main("--cache", Temp.Folder()));
                 Assert.Empty(Application.OpenForms);
             }
         }
