@@ -31,7 +31,7 @@ namespace CyneRex.WebSetup
             byte[] end = new byte[tail];
             Zip.ReadAt(f, f.Length - tail, end, tail);
             int at = tail - 22;
-            while (at >= 0 && BitConverter.ToUInt32(end, at) != 0x06054b50) at--;
+            while (at >= 0 && BitConverter.ToUInt32(end, at) != Zip.EndSignature) at--;
             if (at < 0) throw new InvalidDataException(id + ": not a ZIP component");
             byte[] central = new byte[BitConverter.ToUInt32(end, at + 12)];
             Zip.ReadAt(f, BitConverter.ToUInt32(end, at + 16), central, central.Length);
@@ -40,7 +40,7 @@ namespace CyneRex.WebSetup
             byte[] local = new byte[30];
             for (int i = 0, p = 0; i < BitConverter.ToUInt16(end, at + 10); i++)
             {
-                if (BitConverter.ToUInt32(central, p) != 0x02014b50)
+                if (BitConverter.ToUInt32(central, p) != Zip.CentralSignature)
                     throw new InvalidDataException(id + ": damaged central directory");
                 int length = 46 + BitConverter.ToUInt16(central, p + 28) + BitConverter.ToUInt16(central, p + 30)
                     + BitConverter.ToUInt16(central, p + 32);
@@ -51,7 +51,7 @@ namespace CyneRex.WebSetup
                 // extra field may differ from the central one.
                 long header = BitConverter.ToUInt32(cd, 42);
                 Zip.ReadAt(f, header, local, 30);
-                if (BitConverter.ToUInt32(local, 0) != 0x04034b50)
+                if (BitConverter.ToUInt32(local, 0) != Zip.LocalSignature)
                     throw new InvalidDataException(id + ": damaged local header");
                 byte[] name = Zip.Name(cd);
                 index.Rows.Add(new LzRow

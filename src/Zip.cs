@@ -10,8 +10,9 @@ namespace CyneRex.WebSetup
     /// </summary>
     internal static class Zip
     {
-        private const uint LocalSignature = 0x04034b50;
-        private const uint EndSignature = 0x06054b50;
+        public const uint LocalSignature = 0x04034b50;
+        public const uint CentralSignature = 0x02014b50;
+        public const uint EndSignature = 0x06054b50;
         private const int CdFixed = 46;
         private const int LocalFixed = 30;
 
