@@ -8,6 +8,7 @@ cd "$(dirname "$0")"
 mkdir -p stubs/bin
 gcc -shared -fPIC -O2 -o stubs/bin/libuser32.so stubs/user32.c
 gcc -shared -fPIC -O2 -o stubs/bin/libwintrust.so stubs/wintrust.c
+gcc -shared -fPIC -O2 -o stubs/bin/libole32.so stubs/ole32.c
 dotnet build src -nologo -v quiet
 dotnet build stubs/release -nologo -v quiet
 work=$(mktemp -d)

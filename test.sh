@@ -5,6 +5,7 @@ cd "$(dirname "$0")"
 mkdir -p stubs/bin
 gcc -shared -fPIC -O2 -o stubs/bin/libuser32.so stubs/user32.c
 gcc -shared -fPIC -O2 -o stubs/bin/libwintrust.so stubs/wintrust.c
+gcc -shared -fPIC -O2 -o stubs/bin/libole32.so stubs/ole32.c
 dotnet build tests -nologo -v quiet
 export LD_LIBRARY_PATH="$PWD/stubs/bin" PATH="$PWD/stubs:$PATH"
 # The tests make their releases, caches and installations in here.
