@@ -253,8 +253,15 @@ namespace CyneRex.WebSetup
                 foreach (LzStreamInfo s in component.Streams)
                 {
                     IByteSink writer = new FileWriter(component.RowsOf(s), root, added);
-                    Decode(file, s, writer, token);
-                    ((FileWriter)writer).Finish();
+                    try
+                    {
+                        Decode(file, s, writer, token);
+                        ((FileWriter)writer).Finish();
+                    }
+                    finally
+                    {
+                        ((FileWriter)writer).Discard();
+                    }
                 }
                 byte[] copy = new byte[1048576];
                 Dictionary<string, LzRow> direct = new Dictionary<string, LzRow>();
@@ -510,6 +517,15 @@ namespace CyneRex.WebSetup
             {
                 if (index < rows.Count)
                     throw new InvalidDataException("stream ended before its last file");
+            }
+
+            // A cancelled or failed stream leaves the file being written open and unfinished: its
+            // handle is closed and its temporary file removed. After a whole stream both are gone.
+            public void Discard()
+            {
+                if (current == null) return;
+                current.Dispose();
+                File.Delete(target + ".websetup");
             }
         }
     }

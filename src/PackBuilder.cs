@@ -149,9 +149,12 @@ namespace CyneRex.WebSetup
                             crc = Copy(inflate, tmp, r.Size, buffer);
                     else
                         crc = Copy(file, tmp, r.Size, buffer);
-                    // A file whose CRC differs never replaces the installed one.
+                    // A file whose CRC differs never replaces the installed one, nor stays beside it.
                     if (crc != Zip.Crc(r.Cd))
+                    {
+                        File.Delete(tmp);
                         throw new InvalidDataException("CRC mismatch for " + Zip.RelativePath(r.Cd));
+                    }
                     LzPack.Replace(tmp, target);
                     added.Add(target + "|0");
                 }
@@ -172,7 +175,10 @@ namespace CyneRex.WebSetup
         {
             using (FileStream input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 65536))
                 if (Copy(input, target, input.Length, buffer) != crc)
+                {
+                    File.Delete(target);
                     throw new InvalidDataException(message + source);
+                }
         }
 
         // Adds the "path|flag" entries to the list that an uninstall removes.

@@ -99,7 +99,7 @@ namespace CyneRex.WebSetup
             footer.BackColor = FooterBack;
             footer.Paint += delegate(object s, PaintEventArgs e)
             {
-                e.Graphics.DrawLine(new Pen(Line), 0, 0, footer.Width, 0);
+                using (var pen = new Pen(Line)) e.Graphics.DrawLine(pen, 0, 0, footer.Width, 0);
             };
 
             // Windows 10/11: primary on the right, secondary to its left.
