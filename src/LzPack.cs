@@ -178,9 +178,9 @@ namespace CyneRex.WebSetup
             using (FileStream input = new FileStream(c.FilePath, FileMode.Open, FileAccess.Read,
                                                      FileShare.Read, 65536))
             {
-                IByteSink sink = new RecordWriter(c.RowsOf(s), output, advance, c.Id);
+                RecordWriter sink = new RecordWriter(c.RowsOf(s), output, advance, c.Id);
                 Decode(input, s, sink, token);
-                ((RecordWriter)sink).Finish();
+                sink.Finish();
             }
         }
 
@@ -252,15 +252,15 @@ namespace CyneRex.WebSetup
                 // to each stream's offset.
                 foreach (LzStreamInfo s in component.Streams)
                 {
-                    IByteSink writer = new FileWriter(component.RowsOf(s), root, added);
+                    FileWriter writer = new FileWriter(component.RowsOf(s), root, added);
                     try
                     {
                         Decode(file, s, writer, token);
-                        ((FileWriter)writer).Finish();
+                        writer.Finish();
                     }
                     finally
                     {
-                        ((FileWriter)writer).Discard();
+                        writer.Discard();
                     }
                 }
                 byte[] copy = new byte[1048576];
