@@ -328,7 +328,7 @@ namespace CyneRex.WebSetup
             input.Position = s.Offset;
             // The decoder parameters are fixed here and must match the ones the packer used for
             // these streams.
-            LzmaDecoder d = new LzmaDecoder(input, s.Packed, 3, 0, 2, 16777216);
+            LzmaDecoder d = new LzmaDecoder(input, s.Packed, 3, 0, 2, LzComponent.LzmaDict);
             if (s.X86)
             {
                 BcjX86Sink bcj = new BcjX86Sink(sink);

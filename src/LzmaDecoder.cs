@@ -136,7 +136,7 @@ namespace CyneRex.WebSetup
                         Put(GetByte(rep0 + 1), sink);
                         continue;
                     }
-                    len = 2 + Length(repLenProbs, posState);
+                    len = MatchMinLen + Length(repLenProbs, posState);
                     state = state < 7 ? 8 : 11;
                 }
                 else
@@ -144,11 +144,11 @@ namespace CyneRex.WebSetup
                     rep3 = rep2;
                     rep2 = rep1;
                     rep1 = rep0;
-                    len = 2 + Length(lenProbs, posState);
+                    len = MatchMinLen + Length(lenProbs, posState);
                     state = state < 7 ? 7 : 10;
                     // Distance slot context uses the match length, so the length must be decoded
                     // first.
-                    rep0 = Distance(len - 2);
+                    rep0 = Distance(len - MatchMinLen);
                     if (rep0 == 0xFFFFFFFF)
                         throw new System.IO.InvalidDataException("LZMA end marker before the end of the data");
                     // A distance may not reach bytes that have not yet been written to the window.

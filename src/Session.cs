@@ -35,11 +35,11 @@ namespace CyneRex.WebSetup
             Manifest = Manifest.Load(Options.Manifests);
             // Only a Lite, en manifest is accepted. Any other combination stops before a cache
             // folder is created or anything is downloaded.
-            if (!string.Equals(Manifest.Edition, "Lite", StringComparison.OrdinalIgnoreCase)
-                || !string.Equals(Manifest.Locale, "en", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Manifest.Edition, Config.Edition, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(Manifest.Locale, Config.Locale, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("the manifest is for " + Manifest.Edition + " " + Manifest.Locale
-                    + ", this web setup installs " + "Lite" + " " + "en");
+                    + ", this web setup installs " + Config.Edition + " " + Config.Locale);
             }
             // The UI locale follows the manifest, which the check above has just limited to en.
             S.UseLocale(Manifest.Locale);
@@ -50,7 +50,7 @@ namespace CyneRex.WebSetup
             Directory.CreateDirectory(CacheDir);
             // The marker is written before the stale sweep runs, so a folder is marked from the
             // moment it exists.
-            File.WriteAllText(Path.Combine(CacheDir, CacheMarker), "Lite en\n");
+            File.WriteAllText(Path.Combine(CacheDir, CacheMarker), Config.Edition + " " + Config.Locale + "\n");
             RemoveStaleCaches();
 
             // A download or build writes a .tmp file that is left over only by cancelling or by a crash.

@@ -74,7 +74,7 @@ namespace CyneRex.WebSetup
             // twice.
             AutoScaleMode = AutoScaleMode.None;
             Font = new Font("Segoe UI", 9f);
-            S.UseLocale("en");
+            S.UseLocale(Config.Locale);
             Text = "ZennoPoster Lite";
             Icon = Program.AppIcon();
             FormBorderStyle = FormBorderStyle.FixedSingle;
