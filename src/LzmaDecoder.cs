@@ -35,13 +35,11 @@ namespace CyneRex.WebSetup
         private readonly ushort[] isRepG1 = new ushort[NumStates];
         private readonly ushort[] isRepG2 = new ushort[NumStates];
         private readonly ushort[] isRep0Long = new ushort[NumStates << PosBitsMax];
-        private readonly ushort[] posSlots = new ushort[NumLenToPosStates << 6];
+        private readonly ushort[] posSlots = new ushort[LenToPosStates << 6];
         private readonly ushort[] posDecoders = new ushort[FullDistances - EndPosModelIndex + 1];
         private readonly ushort[] align = new ushort[1 << AlignBits];
         private readonly ushort[] lenProbs = new ushort[2 + (1 << PosBitsMax << (3 + 1)) + (1 << 8)];
         private readonly ushort[] repLenProbs = new ushort[2 + (1 << PosBitsMax << (3 + 1)) + (1 << 8)];
-
-        private const int NumLenToPosStates = LenToPosStates;
 
         public LzmaDecoder(System.IO.Stream input, long packedSize, int lc, int lp, int pb, int dictSize)
         {
