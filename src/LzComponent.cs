@@ -21,7 +21,7 @@ namespace CyneRex.WebSetup
         public List<LzStreamInfo> Streams = new List<LzStreamInfo>();
         public List<LzRow> Rows = new List<LzRow>();
 
-        public static bool IsLz(System.IO.FileStream f)
+        public static bool IsLz(FileStream f)
         {
             var m = new byte[8];
             f.Position = 0;
@@ -30,13 +30,13 @@ namespace CyneRex.WebSetup
 
         public static LzComponent Load(string id, string path)
         {
-            using (var f = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+            using (var f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                 return Load(id, f);
         }
 
-        public static LzComponent Load(string id, System.IO.FileStream f)
+        public static LzComponent Load(string id, FileStream f)
         {
-            if (!IsLz(f)) throw new System.IO.InvalidDataException(id + ": not an LZMA component");
+            if (!IsLz(f)) throw new InvalidDataException(id + ": not an LZMA component");
             var len = new byte[4];
             Zip.ReadAt(f, 8, len, 4);
             // Read as a signed int; a negative or huge value fails when the array is allocated or
@@ -55,7 +55,7 @@ namespace CyneRex.WebSetup
             // The header must name this exact id, so a bundle cannot be loaded under another
             // component's name.
             if (lines.Length == 0 || lines[0] != "#websetup-lzma\t1\t" + id)
-                throw new System.IO.InvalidDataException(id + ": unsupported component index");
+                throw new InvalidDataException(id + ": unsupported component index");
             for (int i = 1; i < lines.Length; i++)
             {
                 if (lines[i].Length == 0) continue;
@@ -84,7 +84,7 @@ namespace CyneRex.WebSetup
                             SourceName = Convert.FromBase64String(p[2]), Cd = Convert.FromBase64String(p[3]) });
                         break;
                     default:
-                        throw new System.IO.InvalidDataException(id + ": bad index line");
+                        throw new InvalidDataException(id + ": bad index line");
                 }
             }
             // Sizes come from the stored central-directory records; D rows have no data.
@@ -95,7 +95,7 @@ namespace CyneRex.WebSetup
                 // Size 50 needs Raw of at least 150.
                 if (e.Kind == 'F' && (e.Stream < 0 || e.Stream >= c.Streams.Count
                     || e.Offset + e.Size > c.Streams[e.Stream].Raw))
-                    throw new System.IO.InvalidDataException(id + ": index points outside its streams");
+                    throw new InvalidDataException(id + ": index points outside its streams");
             }
             return c;
         }
