@@ -41,7 +41,7 @@ namespace CyneRex.WebSetup {
                 signed = null;
             }
             object format;
-            if (signed == null || !signed.TryGetValue("format", out format) || !(format as string == Format))
+            if (signed == null || !signed.TryGetValue("format", out format) || format as string != Format)
                 throw new SignatureException("the manifest is not signed");
 
             object keyId, signatureText, payloadText;
