@@ -67,7 +67,7 @@ namespace CyneRex.WebSetup
                         // index.
                         c.Streams.Add(new LzStreamInfo
                         {
-                            K = int.Parse(p[1]), X86 = p[2] == "x86",
+                            Number = int.Parse(p[1]), X86 = p[2] == "x86",
                             Offset = streamsStart + long.Parse(p[3]),
                             Packed = long.Parse(p[4]), Raw = long.Parse(p[5])
                         });
@@ -103,15 +103,15 @@ namespace CyneRex.WebSetup
         // The entries whose bytes lie in s, in stream order.
         public List<LzRow> RowsOf(LzStreamInfo s)
         {
-            // Matches on K, not list position, while Load checks Stream against list position; the
-            // two only agree when K equals the index.
-            return Rows.Where(r => r.Kind == 'F' && r.Stream == s.K).OrderBy(r => r.Offset).ToList();
+            // Matches on Number, not list position, while Load checks Stream against list position;
+            // the two only agree when Number equals the index.
+            return Rows.Where(r => r.Kind == 'F' && r.Stream == s.Number).OrderBy(r => r.Offset).ToList();
         }
     }
 
     internal sealed class LzStreamInfo
     {
-        public int K;
+        public int Number;
         public bool X86;
         public long Offset;      // within the file
         public long Packed, Raw;
