@@ -75,7 +75,7 @@ namespace CyneRex.WebSetup.Tests
             new Downloader(new List<DownloadJob> { job }, token).Run();
         }
 
-        // Cancelling keeps the .part file, and the next run asks only for the rest (job 6).
+        // Cancelling keeps the .part file, and the next run asks only for the rest.
         [Fact]
         public void CancelledDownloadResumesWithARange()
         {
